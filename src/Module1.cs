@@ -26,7 +26,7 @@ internal partial class Module1 {
     [FixedAddressValueType]
     internal static b.Progress appDomainProgress;
     [FixedAddressValueType]
-    internal static unsafe delegate*<void>* __onexitend_app_domain;
+    internal static unsafe void* __onexitend_app_domain;
     [FixedAddressValueType]
     internal static unsafe void* lockHandle;
     [FixedAddressValueType]
@@ -34,7 +34,7 @@ internal partial class Module1 {
     [FixedAddressValueType]
     internal static uint __exit_list_size_app_domain;
     [FixedAddressValueType]
-    internal static unsafe delegate*<void>* __onexitbegin_app_domain;
+    internal static unsafe void* __onexitbegin_app_domain;
 
     [DllImport("KERNEL32.dll", EntryPoint = "DecodePointer")]
     [System.Runtime.ConstrainedExecution.ReliabilityContract(System.Runtime.ConstrainedExecution.Consistency.WillNotCorruptState, System.Runtime.ConstrainedExecution.Cer.Success)]
@@ -56,7 +56,7 @@ internal partial class Module1 {
     [MethodImplAttribute(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     internal extern static unsafe int pjsip_endpt_schedule_timer(pjsip_endpoint* endpt, pj_timer_entry* entry, pj_time_val* delay);
 
-    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+    [DllImport("msvcrt", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     internal extern static void _invalid_parameter_noinfo_noreturn();
 
@@ -81,6 +81,7 @@ internal partial class Module1 {
     [MethodImplAttribute(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     internal extern static unsafe pjsip_module* pjsip_ua_instance();
 
+    [DllImport("pjsua")]
     [MethodImplAttribute(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     internal extern static int pjsua_create();
 
@@ -99,7 +100,7 @@ internal partial class Module1 {
     [MethodImplAttribute(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     internal extern static unsafe void pjsua_acc_config_default(pjsua_acc_config* config);
 
-    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+    [DllImport("msvcrt", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     internal extern static unsafe sbyte* strstr(sbyte* str, sbyte* subStr);
 
@@ -121,7 +122,7 @@ internal partial class Module1 {
     [MethodImplAttribute(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     internal extern static unsafe int pjsua_enum_accs(int* ids, uint* count);
 
-    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+    [DllImport("msvcrt", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     internal extern static int __CxxQueryExceptionSize();
 
@@ -131,7 +132,7 @@ internal partial class Module1 {
     [MethodImplAttribute(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     internal extern static int pjsua_conf_remove_port(int slot);
 
-    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+    [DllImport("msvcrt", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     internal extern static unsafe void _CxxThrowException(void* exceptionObject, _s__ThrowInfo* throwInfo);
 
@@ -141,9 +142,11 @@ internal partial class Module1 {
     [MethodImplAttribute(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     internal extern static unsafe pj_str_t* pj_strdup2_with_null(pj_pool_t* pool, pj_str_t* dst, sbyte* src);
 
+    [DllImport("msvcrt")]
     [MethodImplAttribute(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     internal extern static unsafe void* allocate(uint size);
 
+    [DllImport("pjsua")]
     [MethodImplAttribute(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     internal extern static int pjsua_start();
 
@@ -153,6 +156,7 @@ internal partial class Module1 {
     [MethodImplAttribute(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     internal extern static unsafe int pjsua_call_send_im(int callId, pj_str_t* mimeType, pj_str_t* content, pjsua_msg_data* msgData, void* userData);
 
+    [DllImport("pjsua")]
     [MethodImplAttribute(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     internal extern static unsafe pjmedia_snd_dev_info* pjmedia_snd_get_dev_info(uint index);
 
@@ -177,18 +181,18 @@ internal partial class Module1 {
     [MethodImplAttribute(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     internal extern static int pjsua_set_null_snd_dev();
 
-    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+    [DllImport("msvcrt", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     internal extern static unsafe int __CxxDetectRethrow(void* exceptionPointers);
 
-    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+    [DllImport("msvcrt", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     internal extern static unsafe void __CxxUnregisterExceptionObject(void* exceptionObject, int rethrow);
 
     [MethodImplAttribute(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     internal extern static unsafe pjsip_endpoint* pjsip_ua_get_endpt(pjsip_module* ua);
 
-    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+    [DllImport("msvcrt", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     internal extern static unsafe int __CxxExceptionFilter(void* exceptionPointers, void* type, int adjectives, void* buildObject);
 
@@ -201,7 +205,7 @@ internal partial class Module1 {
     [MethodImplAttribute(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     internal extern static unsafe int pjsip_endpt_register_module(pjsip_endpoint* endpt, pjsip_module* module);
 
-    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+    [DllImport("msvcrt", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     internal extern static unsafe sbyte* strncpy(sbyte* dst, sbyte* src, uint count);
 
@@ -214,6 +218,7 @@ internal partial class Module1 {
     [MethodImplAttribute(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     internal extern static unsafe void delete(void* ptr, uint size);
 
+    [DllImport("msvcrt")]
     [MethodImplAttribute(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     internal extern static unsafe void delete(void* ptr);
 
@@ -226,10 +231,11 @@ internal partial class Module1 {
     [MethodImplAttribute(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     internal extern static unsafe int pj_thread_register(sbyte* name, int* desc, pj_thread_t** thread);
 
-    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+    [DllImport("msvcrt", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     internal extern static unsafe int puts(sbyte* str);
 
+    [DllImport("pjsua")]
     [MethodImplAttribute(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     internal extern static int pjmedia_snd_get_dev_count();
 
@@ -239,7 +245,7 @@ internal partial class Module1 {
     [MethodImplAttribute(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     internal extern static unsafe int pjsua_acc_add(pjsua_acc_config* config, int isDefault, int* accId);
 
-    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+    [DllImport("msvcrt", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     internal extern static unsafe void __std_exception_copy(__std_exception_data* from, __std_exception_data* to);
 
@@ -249,12 +255,14 @@ internal partial class Module1 {
     [MethodImplAttribute(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     internal extern static int pjsua_call_get_conf_port(int callId);
 
+    [DllImport("pjsua")]
     [MethodImplAttribute(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     internal extern static int pjsua_call_is_active(int callId);
 
     [MethodImplAttribute(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     internal extern static ushort pj_ntohs(ushort value);
 
+    [DllImport("pjsua")]
     [MethodImplAttribute(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     internal extern static int pjsua_destroy();
 
@@ -273,15 +281,15 @@ internal partial class Module1 {
     [MethodImplAttribute(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     internal extern static unsafe int pjsua_codec_set_priority(pj_str_t* codecId, byte priority);
 
-    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+    [DllImport("msvcrt", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     internal extern static unsafe void nativeStringCallA(sbyte* text);
 
-    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+    [DllImport("msvcrt", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     internal extern static unsafe void nativeStringCallB(sbyte* text);
 
-    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+    [DllImport("msvcrt", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     internal extern static void reportAllocationOverflow();
 
@@ -291,9 +299,11 @@ internal partial class Module1 {
     [MethodImplAttribute(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     internal extern static unsafe void pjsua_buddy_config_default(pjsua_buddy_config* config);
 
+    [DllImport("pjsua")]
     [MethodImplAttribute(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     internal extern static unsafe int pjsua_init(pjsua_config* config, pjsua_logging_config* logConfig, pjsua_media_config* mediaConfig);
 
+    [DllImport("pjsua")]
     [MethodImplAttribute(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     internal extern static unsafe int pjsua_call_reinvite(int callId, uint unhold, pjsua_msg_data* msgData);
 
@@ -303,9 +313,11 @@ internal partial class Module1 {
     [MethodImplAttribute(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     internal extern static int pjsua_handle_events(uint msecTimeout);
 
+    [DllImport("msvcrt")]
     [MethodImplAttribute(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     internal extern static unsafe void* @new(uint size);
 
+    [DllImport("pjsua")]
     [MethodImplAttribute(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     internal extern static unsafe int pjsua_call_answer(int callId, uint code, pj_str_t* reason, pjsua_msg_data* msgData);
 
@@ -315,7 +327,7 @@ internal partial class Module1 {
     [MethodImplAttribute(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     internal extern static int pjsua_acc_set_online_status(int accId, int isOnline);
 
-    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+    [DllImport("msvcrt", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     internal extern static unsafe int __CxxRegisterExceptionObject(void* exceptionPointers, void* storage);
 
@@ -340,13 +352,14 @@ internal partial class Module1 {
     [MethodImplAttribute(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     internal extern static unsafe int pjsua_call_send_request(int callId, pj_str_t* method, pjsua_msg_data* msgData);
 
+    [DllImport("pjsua")]
     [MethodImplAttribute(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     internal extern static int pjsua_buddy_del(int buddyId);
 
     [MethodImplAttribute(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     internal extern static unsafe int pj_strcmp2(pj_str_t* str1, sbyte* str2);
 
-    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+    [DllImport("msvcrt", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     internal extern static unsafe void* memmove(void* dst, void* src, uint count);
 
@@ -368,6 +381,7 @@ internal partial class Module1 {
     [MethodImplAttribute(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     internal extern static unsafe int pjsua_call_xfer(int callId, pj_str_t* dest, pjsua_msg_data* msgData);
 
+    [DllImport("pjsua")]
     [MethodImplAttribute(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     internal extern static uint pjsua_call_get_max_count();
 
@@ -389,46 +403,48 @@ internal partial class Module1 {
     [MethodImplAttribute(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     internal extern static unsafe void* pjsip_msg_find_hdr_by_name(pjsip_msg* msg, pj_str_t* name, void* start);
 
-    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+    [DllImport("msvcrt", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     internal extern static unsafe void __std_exception_destroy(__std_exception_data* data);
 
-    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+    [DllImport("msvcrt", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     internal extern static void exit(int code);
 
+    [DllImport("pjsua")]
     [MethodImplAttribute(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     internal extern static unsafe int pjsua_buddy_add(pjsua_buddy_config* config, int* buddyId);
 
     [MethodImplAttribute(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     internal extern static unsafe int pjsua_conf_add_port(pj_pool_t* pool, pjmedia_port* port, int* slot);
 
+    [DllImport("pjsua")]
     [MethodImplAttribute(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     internal extern static unsafe int pjsua_call_set_hold(int callId, pjsua_msg_data* msgData);
 
     [MethodImplAttribute(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     internal extern static unsafe void* _getFiberPtrId();
 
-    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+    [DllImport("msvcrt", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     internal extern static void _cexit();
 
-    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+    [DllImport("KERNEL32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     internal extern static void Sleep(uint milliseconds);
 
-    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+    [DllImport("msvcrt", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     internal extern static void abort();
 
     [MethodImplAttribute(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     internal extern static void __security_init_cookie();
 
-    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+    [DllImport("msvcrt", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     internal extern static unsafe int __FrameUnwindFilter(_EXCEPTION_POINTERS* exceptionPointers);
 
-    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+    [DllImport("msvcrt", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     internal extern static void terminate();
 
