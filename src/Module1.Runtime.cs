@@ -53,6 +53,7 @@ internal partial class Module1 {
         nativeProgress = b.Progress.Started;
         if (it() && !gp)
         {
+            // No native initializers run between the two states in this module.
             __scrt_current_native_startup_state = __scrt_native_startup_state.initializing;
             __scrt_current_native_startup_state = __scrt_native_startup_state.initialized;
             gp = true;
