@@ -126,7 +126,7 @@ internal partial class Module1 {
             lockHandle = GCHandle.ToIntPtr(GCHandle.Alloc(value)).ToPointer();
         else
         {
-            GCHandle handle = GCHandle.FromIntPtr(new IntPtr(lockHandle));
+            GCHandle handle = (GCHandle) getLockObject();
             handle.Target = value;
         }
     }
