@@ -133,29 +133,32 @@ int pjsua_call_answer(int call_id, unsigned code, const pj_str_t *reason, const 
     return PJ_SUCCESS;
 }
 
+/* Hold and re-INVITE need a confirmed call: PJ_SUCCESS when it is, else the status that says why not. */
+static int check_confirmed(const struct call *call)
+{
+    if (call == NULL)
+        return PJ_EINVAL;
+    return call->state == CALL_CONFIRMED ? PJ_SUCCESS : PJ_EINVALIDOP;
+}
+
 int pjsua_call_set_hold(int call_id, const void *msg_data)
 {
     (void) msg_data;
     struct call *call = active_call(call_id);
-    if (call == NULL)
-        return PJ_EINVAL;
-    if (call->state != CALL_CONFIRMED)
-        return PJ_EINVALIDOP;
-    call->local_hold = 1;
-    return PJ_SUCCESS;
+    int status = check_confirmed(call);
+    if (status == PJ_SUCCESS)
+        call->local_hold = 1;
+    return status;
 }
 
 int pjsua_call_reinvite(int call_id, unsigned unhold, const void *msg_data)
 {
     (void) msg_data;
     struct call *call = active_call(call_id);
-    if (call == NULL)
-        return PJ_EINVAL;
-    if (call->state != CALL_CONFIRMED)
-        return PJ_EINVALIDOP;
-    if (unhold)
+    int status = check_confirmed(call);
+    if (status == PJ_SUCCESS && unhold)
         call->local_hold = 0;
-    return PJ_SUCCESS;
+    return status;
 }
 
 int pjsua_buddy_add(const pjsua_buddy_config *config, int *buddy_id)
