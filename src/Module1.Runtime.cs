@@ -155,7 +155,7 @@ internal partial class Module1 {
             deallocateBytes(*(sbyte**) str, fields[5] + 1U);
         fields[5] = 15U;
         fields[4] = newSize;
-        ((sbyte*) str)[newSize] = (sbyte) 0;
+        ((sbyte*) str)[newSize] = 0;
     }
 
     internal unsafe static std.av* ic(std.av* str, sbyte* text, uint length)
@@ -172,7 +172,7 @@ internal partial class Module1 {
             fields[5] = length;
         }
         Buffer.MemoryCopy(text, buffer, length, length);
-        buffer[length] = (sbyte) 0;
+        buffer[length] = 0;
         fields[4] = length;
         return str;
     }

@@ -495,13 +495,13 @@ internal partial class Module1 {
     {
         // Always returns 1; the status from pjsua_call_answer is not passed on. A null reason and
         // null message data leave the stack's defaults in place.
-        pjsua_call_answer(callId, (uint) code, (pj_str_t*) null, (pjsua_msg_data*) null);
+        pjsua_call_answer(callId, (uint) code, null, null);
         return 1;
     }
 
     internal unsafe static int dll_holdCall(int callId)
     {
-        pjsua_call_set_hold(callId, (pjsua_msg_data*) null);
+        pjsua_call_set_hold(callId, null);
         return 1;
     }
 
@@ -509,7 +509,7 @@ internal partial class Module1 {
     {
         // The unhold argument of 1 asks the re-INVITE to take the call off hold. Like the other
         // call wrappers, this always returns 1.
-        pjsua_call_reinvite(callId, 1U, (pjsua_msg_data*) null);
+        pjsua_call_reinvite(callId, 1U, null);
         return 1;
     }
 
@@ -521,12 +521,12 @@ internal partial class Module1 {
     internal unsafe static sbyte* copy(sbyte* orig)
     {
         sbyte* end = orig;
-        while (*end != (sbyte) 0)
+        while (*end != 0)
             ++end;
         // Allocates the length plus one for the terminator; "abc" takes 4 bytes. orig must be
         // non-null and null-terminated. The returned buffer comes from allocate and belongs to the
         // caller.
-        sbyte* result = (sbyte*) allocate((uint) (int) (end - orig + 1));
+        sbyte* result = (sbyte*) allocate((uint) (end - orig + 1));
         sbyte* source = orig;
         sbyte* target = result;
         sbyte current;
@@ -537,7 +537,7 @@ internal partial class Module1 {
             ++source;
             ++target;
         }
-        while (current != (sbyte) 0);
+        while (current != 0);
         return result;
     }
 
@@ -556,7 +556,7 @@ internal partial class Module1 {
             {
                 // Counts devices whose 32-bit field at byte offset 68 of the device info record is
                 // nonzero. The record must be non-null for every index below the device count.
-                if ((uint) *(int*) ((byte*) pjmedia_snd_get_dev_info((uint) index) + 68) > 0U)
+                if (*(int*) ((byte*) pjmedia_snd_get_dev_info((uint) index) + 68) != 0)
                     ++count;
                 ++index;
             }
@@ -578,7 +578,7 @@ internal partial class Module1 {
             do
             {
                 // Same scan as the playback count, but it tests the field at byte offset 64.
-                if ((uint) *(int*) ((byte*) pjmedia_snd_get_dev_info((uint) index) + 64) > 0U)
+                if (*(int*) ((byte*) pjmedia_snd_get_dev_info((uint) index) + 64) != 0)
                     ++count;
                 ++index;
             }
@@ -596,7 +596,7 @@ internal partial class Module1 {
         ib(str, false, 0U);
         sbyte* end = text;
         uint length;
-        if ((int) *text == 0)
+        if (*text == 0)
         {
             length = 0U;
         }
@@ -606,10 +606,10 @@ internal partial class Module1 {
             {
                 ++end;
             }
-            while ((int) *end != 0);
+            while (*end != 0);
             // The length excludes the terminator: "abc" gives 3 and an empty string gives 0. text
             // must be non-null.
-            length = (uint) (int) (end - text);
+            length = (uint) (end - text);
         }
         ic(str, text, length);
         return str;
@@ -617,7 +617,7 @@ internal partial class Module1 {
 
     internal unsafe static void deallocateBytes(sbyte* _Ptr, uint _Count)
     {
-        if ((ulong) _Count > (ulong) uint.MaxValue)
+        if (_Count > uint.MaxValue)
             _invalid_parameter_noinfo_noreturn();
         // This mirrors allocateBytes: a count of at least 4096 means the block was aligned and the
         // raw pointer sits in the 4 bytes before it. The caller must pass the same count it
@@ -640,7 +640,7 @@ internal partial class Module1 {
             // The raw pointer from @new is what gets freed, not the aligned address.
             _Ptr = (sbyte*) original;
         }
-        delete((void*) _Ptr);
+        delete(_Ptr);
     }
 
     internal unsafe static sbyte* allocateBytes(
@@ -708,12 +708,12 @@ internal partial class Module1 {
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static bool __scrt_is_safe_for_managed_code() => (uint) __scrt_native_dllmain_reason > 1U;
+    internal static bool __scrt_is_safe_for_managed_code() => __scrt_native_dllmain_reason > 1U;
 
     [SecuritySafeCritical]
     internal unsafe static int doNothing(void* cookie)
     {
-        GC.KeepAlive((object) int.MaxValue);
+        GC.KeepAlive(int.MaxValue);
         return 0;
     }
 
@@ -816,7 +816,7 @@ internal partial class Module1 {
         }
         catch
         {
-            throwNestedModuleLoadException(innerException, (Exception) null);
+            throwNestedModuleLoadException(innerException, null);
         }
     }
 
@@ -871,8 +871,8 @@ internal partial class Module1 {
         catch
         {
             if (incremented)
-                cleanupAfterFailure(support, (Exception) null);
-            throwModuleLoadException(getMessage((bi*) support), (Exception) null);
+                cleanupAfterFailure(support, null);
+            throwModuleLoadException(getMessage((bi*) support), null);
         }
     }
 
@@ -891,7 +891,7 @@ internal partial class Module1 {
     {
         IntPtr handlePtr = new IntPtr(*(int*) holder);
         GCHandle handle = (GCHandle) handlePtr;
-        handle.Target = (object) message;
+        handle.Target = message;
         return holder;
     }
 
@@ -911,7 +911,7 @@ internal partial class Module1 {
     {
         // The handle starts with a null target, so getMessage returns null until setMessage has
         // run.
-        IntPtr intPtr = GCHandle.ToIntPtr(GCHandle.Alloc((object) null));
+        IntPtr intPtr = GCHandle.ToIntPtr(GCHandle.Alloc(null));
         *(int*) holder = intPtr.ToInt32();
         return holder;
     }
@@ -924,9 +924,9 @@ internal partial class Module1 {
         if (lockHandle != null)
         {
             IntPtr handlePtr = new IntPtr(lockHandle);
-            return (ValueType) GCHandle.FromIntPtr(handlePtr);
+            return GCHandle.FromIntPtr(handlePtr);
         }
-        return (ValueType) null;
+        return null;
     }
 
     [SecurityCritical]
@@ -993,7 +993,7 @@ internal partial class Module1 {
             // 128 bytes hold 32 entries of 4-byte function pointers, the size recorded in ha. Both
             // list pointers start at the same address, so the list starts out empty. The stored
             // pointer is encoded and must go through DecodePointer before use.
-            gz = (delegate*<void>*) EncodePointer(Marshal.AllocHGlobal(128).ToPointer());
+            gz = EncodePointer(Marshal.AllocHGlobal(128).ToPointer());
             hd = gz;
             ha = 32U;
             result = 1;
@@ -1009,7 +1009,7 @@ internal partial class Module1 {
         {
             // Both ends start at the same encoded address, so the list is empty. 128 bytes hold 32
             // four-byte entries, as recorded in __exit_list_size_app_domain.
-            __onexitend_app_domain = __onexitbegin_app_domain = (delegate*<void>*) EncodePointer(Marshal.AllocHGlobal(128).ToPointer());
+            __onexitend_app_domain = __onexitbegin_app_domain = EncodePointer(Marshal.AllocHGlobal(128).ToPointer());
             __exit_list_size_app_domain = 32U;
         }
         return 1;
