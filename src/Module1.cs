@@ -703,8 +703,7 @@ internal partial class Module1 {
         byte* bytes = (byte*) guid;
         // Reads the native GUID layout: a 4-byte field, two 2-byte fields, then 8 single bytes.
         // The multi-byte fields are taken in machine byte order.
-        Guid result = new Guid(*(uint*) bytes, *(ushort*) (bytes + 4), *(ushort*) (bytes + 6), bytes[8], bytes[9], bytes[10], bytes[11], bytes[12], bytes[13], bytes[14], bytes[15]);
-        return result;
+        return new Guid(*(uint*) bytes, *(ushort*) (bytes + 4), *(ushort*) (bytes + 6), bytes[8], bytes[9], bytes[10], bytes[11], bytes[12], bytes[13], bytes[14], bytes[15]);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
@@ -881,16 +880,14 @@ internal partial class Module1 {
     {
         // The first 4 bytes of the holder keep a GCHandle as a 32-bit integer. allocHandle must
         // have run and freeHandle must not have, or the handle is invalid.
-        IntPtr handlePtr = new IntPtr(*(int*) holder);
-        return (string) ((GCHandle) handlePtr).Target;
+        return (string) ((GCHandle) new IntPtr(*(int*) holder)).Target;
     }
 
     [DebuggerStepThrough]
     [SecurityCritical]
     internal unsafe static bi* setMessage(bi* holder, string message)
     {
-        IntPtr handlePtr = new IntPtr(*(int*) holder);
-        GCHandle handle = (GCHandle) handlePtr;
+        GCHandle handle = (GCHandle) new IntPtr(*(int*) holder);
         handle.Target = message;
         return holder;
     }
@@ -899,8 +896,7 @@ internal partial class Module1 {
     [SecurityCritical]
     internal unsafe static void freeHandle(bi* holder)
     {
-        IntPtr handlePtr = new IntPtr(*(int*) holder);
-        GCHandle handle = (GCHandle) handlePtr;
+        GCHandle handle = (GCHandle) new IntPtr(*(int*) holder);
         handle.Free();
         *(int*) holder = 0;
     }
@@ -911,8 +907,7 @@ internal partial class Module1 {
     {
         // The handle starts with a null target, so getMessage returns null until setMessage has
         // run.
-        IntPtr intPtr = GCHandle.ToIntPtr(GCHandle.Alloc(null));
-        *(int*) holder = intPtr.ToInt32();
+        *(int*) holder = GCHandle.ToIntPtr(GCHandle.Alloc(null)).ToInt32();
         return holder;
     }
 
@@ -923,8 +918,7 @@ internal partial class Module1 {
         // Returns the lock's GCHandle boxed, or null when no handle is stored.
         if (lockHandle != null)
         {
-            IntPtr handlePtr = new IntPtr(lockHandle);
-            return GCHandle.FromIntPtr(handlePtr);
+            return GCHandle.FromIntPtr(new IntPtr(lockHandle));
         }
         return null;
     }
@@ -1018,19 +1012,15 @@ internal partial class Module1 {
     [DebuggerStepThrough]
     internal static ModuleHandle getThisModuleHandle()
     {
-        Type type = typeof (b.ThisModule);
-        return type.Module.ModuleHandle;
+        return typeof(b.ThisModule).Module.ModuleHandle;
     }
 
     [SecurityCritical]
     [DebuggerStepThrough]
     internal unsafe static delegate*<void*> resolveFunctionPointer(delegate*<void*> methodToken)
     {
-        ModuleHandle moduleHandle = getThisModuleHandle();
         // The value passed in is a metadata token, not a real address. It is resolved against the
         // module that contains b.ThisModule, and only then turned into a callable pointer.
-        RuntimeMethodHandle runtimeMethodHandle = moduleHandle.ResolveMethodHandle((int) methodToken);
-        IntPtr functionPointer = runtimeMethodHandle.GetFunctionPointer();
-        return (delegate*<void*>) functionPointer.ToPointer();
+        return (delegate*<void*>) getThisModuleHandle().ResolveMethodHandle((int) methodToken).GetFunctionPointer().ToPointer();
     }
 }
