@@ -676,7 +676,7 @@ internal partial class Module1 {
                 // block is 0x1020, a 32-byte gap; with raw = 0x101C it is 0x1020, a 4-byte gap.
                 // The gap is always between 4 and 35 bytes, so there is room just below the block
                 // to store the raw pointer.
-                block = (void*) (((uint) raw + 35U) & 4294967264U);
+                block = (void*) (((uint) raw + 35U) & 0xFFFFFFE0U);
                 *(uint*) ((sbyte*) block - 4) = (uint) raw;
             }
             else
@@ -755,7 +755,7 @@ internal partial class Module1 {
     internal unsafe static void registerUnloadEvents(b.LanguageSupport* support)
     {
         setMessage((bi*) support, "The C++ module failed to load during registration for the unload events.\n");
-        registerModuleUninitializer(new EventHandler(onDomainUnload));
+        registerModuleUninitializer(onDomainUnload);
     }
 
     [SecurityCritical]
@@ -947,7 +947,7 @@ internal partial class Module1 {
             createLock(new object());
             lockRefCount = 0;
         }
-        lockRefCount = lockRefCount + 1;
+        ++lockRefCount;
     }
 
     [SecurityCritical]
@@ -956,7 +956,7 @@ internal partial class Module1 {
     {
         // When the count reaches zero, kc runs. Every addLockReference needs exactly one matching
         // release.
-        lockRefCount = lockRefCount - 1;
+        --lockRefCount;
         if (lockRefCount != 0)
             return;
         kc();
@@ -982,7 +982,7 @@ internal partial class Module1 {
     internal unsafe static int _initatexit_m()
     {
         int result = 0;
-        if (acquireLockReference() == true)
+        if (acquireLockReference())
         {
             // 128 bytes hold 32 entries of 4-byte function pointers, the size recorded in ha. Both
             // list pointers start at the same address, so the list starts out empty. The stored
@@ -999,7 +999,7 @@ internal partial class Module1 {
     [DebuggerStepThrough]
     internal unsafe static int _initatexit_app_domain()
     {
-        if (acquireLockReference() == true)
+        if (acquireLockReference())
         {
             // Both ends start at the same encoded address, so the list is empty. 128 bytes hold 32
             // four-byte entries, as recorded in __exit_list_size_app_domain.
