@@ -1,26 +1,11 @@
 using System;
-using System.Runtime.InteropServices;
+using static PjsuaStub;
 
 /// <summary>
 /// Plays the host's part: starts the SIP stack through the module and runs its jobs, one result a
 /// line. The network and the sound hardware come from the pjsip stand-in's own functions.
 /// </summary>
 internal static class Program {
-    [DllImport("pjsua")]
-    internal static extern int pjsua_stub_incoming_call();
-
-    [DllImport("pjsua")]
-    internal static extern unsafe sbyte* pjsua_stub_call_state(int callId, out int localHold);
-
-    [DllImport("pjsua")]
-    internal static extern int pjsua_stub_plug_sound_device(string name, uint inputCount, uint outputCount);
-
-    internal static unsafe string callState(int callId)
-    {
-        string state = new string(pjsua_stub_call_state(callId, out int localHold));
-        return localHold != 0 ? state + ", on hold" : state;
-    }
-
     internal static unsafe void Main()
     {
         Console.WriteLine($"pjsua_create: {Module1.pjsua_create()}");

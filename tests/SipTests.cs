@@ -1,4 +1,4 @@
-using System.Runtime.InteropServices;
+using static PjsuaStub;
 using Xunit;
 
 /// <summary>
@@ -6,27 +6,12 @@ using Xunit;
 /// time, each on a stack started afresh.
 /// </summary>
 public class SipTests {
-    [DllImport("pjsua")]
-    private static extern int pjsua_stub_incoming_call();
-
-    [DllImport("pjsua")]
-    private static extern unsafe sbyte* pjsua_stub_call_state(int callId, out int localHold);
-
-    [DllImport("pjsua")]
-    private static extern int pjsua_stub_plug_sound_device(string name, uint inputCount, uint outputCount);
-
     private static unsafe void startStack()
     {
         Module1.pjsua_destroy();
         Module1.pjsua_create();
         Module1.pjsua_init(null, null, null);
         Assert.Equal(0, Module1.dll_main());
-    }
-
-    private static unsafe string callState(int callId)
-    {
-        string state = new string(pjsua_stub_call_state(callId, out int localHold));
-        return localHold != 0 ? state + " on hold" : state;
     }
 
     [Fact]
@@ -60,7 +45,7 @@ public class SipTests {
         int call = pjsua_stub_incoming_call();
         Module1.dll_answerCall(call, 200);
         Assert.Equal(1, Module1.dll_holdCall(call));
-        Assert.Equal("CONFIRMED on hold", callState(call));
+        Assert.Equal("CONFIRMED, on hold", callState(call));
         Assert.Equal(1, Module1.dll_retrieveCall(call));
         Assert.Equal("CONFIRMED", callState(call));
     }
